@@ -3,7 +3,7 @@ using CtiClientCommon;
 using RPApi;
 using NDde.Client;
 using System.Text;
-using RedPhoenix.UdpEvent;
+using TorvoTix.UdpEvent;
 
 namespace CrmIntegration
 {
