@@ -2105,9 +2105,9 @@ namespace CrmIntegration
 										ConnectionListItem cli = new ConnectionListItem();
 										cli.newConnection.callID = child.Handle.ToString();
 										if(child.Inbound)
-											cli.newConnection.deviceID = call.CallerID;
+											cli.newConnection.deviceID = child.CallerID;
 										else
-											cli.newConnection.deviceID = call.CalledID;
+											cli.newConnection.deviceID = child.CalledID;
 										cli.oldConnection.callID = cli.newConnection.callID;
 										cli.oldConnection.deviceID = cli.newConnection.deviceID;
 										cli.endpoint.deviceID = m_owner.CurrentDevice.Number;
@@ -2280,7 +2280,7 @@ namespace CrmIntegration
 							if(call.Inbound)
 								held.heldConnection.deviceID = call.CallerID;
 							else
-								held.heldConnection.deviceID = call.CallerID;
+								held.heldConnection.deviceID = call.CalledID;
 							held.privateData.@private.keyNumber = call.Address.ToString();
 							evtBase = held;
 							break;

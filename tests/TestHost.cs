@@ -96,11 +96,11 @@ namespace CrmIntegration.Tests
 			if (CurrentSession == null)
 				CurrentEntry.Session = new RecordingSession { Track = 7, FileName = "track7.wav" };
 			CurrentSession.State = IsRecording ? RecordState.Paused : RecordState.Recording;
-			Act("record " + CurrentSession.State);
+			if (!IsRecording)
+				OnRecordingPause?.Invoke(CurrentSession);
 		}
 
 		public void RaisePlaybackOpened(string file) { OnPlaybackOpened?.Invoke(file); }
-		public void RaiseRecordingPause() { OnRecordingPause?.Invoke(CurrentSession); }
 		public void RaiseRecordingSaved(AudioEventData e) { OnRecordingSaved?.Invoke(e); }
 
 		/// <summary>A call put on the line, the way the host keeps it.</summary>
@@ -150,15 +150,19 @@ namespace CrmIntegration.Tests
 			return id;
 		}
 
-		/// <summary>The next message, of the given type.</summary>
-		public T Receive<T>()
+		/// <summary>The next message.</summary>
+		public object Receive()
 		{
 			string id;
 			string xml = XmlApiServer.ReadMessage(m_client.GetStream(), out id);
 			LastInvokeID = id;
-			object msg = XmlApiServer.ReadXml(xml);
-			Assert.IsType<T>(msg);
-			return (T)msg;
+			return XmlApiServer.ReadXml(xml);
+		}
+
+		/// <summary>The next message, of the given type.</summary>
+		public T Receive<T>()
+		{
+			return Assert.IsType<T>(Receive());
 		}
 
 		public void Dispose()

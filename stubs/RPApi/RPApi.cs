@@ -35,7 +35,7 @@ namespace RPApi
 	public class TerminalInfo
 	{
 		public string Extension { get; set; }
-		public string TerminalKind { get; set; }
+		public int TerminalKind { get; set; }
 		public string IPAddress { get; set; }
 		public int SignalPort { get; set; }
 		public string MyIPAddress { get; set; }
@@ -45,7 +45,7 @@ namespace RPApi
 	public class CallingPartyInfo
 	{
 		public string Extension { get; set; }
-		public string TerminalKind { get; set; }
+		public int TerminalKind { get; set; }
 		public string Nickname { get; set; }
 		public string Name { get; set; }
 		public string JapanSyllabary { get; set; }
