@@ -34,6 +34,7 @@ namespace CrmIntegration
 		{
 			InitializeComponent();
             cbProvider.SelectedIndexChanged += new EventHandler(cbProvider_SelectedIndexChanged);
+            cbProvider.DropDown += new EventHandler(cb_DropDown);
 			prefName = "Screen Pop";
 
 			// These defaults are what CancelChanges restores to if it is called before Initialize
