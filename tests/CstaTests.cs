@@ -59,20 +59,13 @@ namespace CrmIntegration.Tests
 			return m_csta.Receive<CSTAErrorCode>().Opcode;
 		}
 
-		private static bool Eventually(Func<bool> condition)
-		{
-			for (int i = 0; i < 50 && !condition(); i++)
-				System.Threading.Thread.Sleep(100);
-			return condition();
-		}
-
 		[Fact]
 		public void MonitorStartsAndStopsAndEndsWithItsClient()
 		{
 			Monitor();
 			Assert.Equal(1, m_mapper.MonitorCount);
 			m_csta.Send(new MonitorStop { monitorCrossRefID = "1" });
-			Assert.True(Eventually(() => m_mapper.MonitorCount == 0));
+			Assert.True(TestHost.Eventually(() => m_mapper.MonitorCount == 0));
 
 			MonitorStart other = new MonitorStart();
 			other.monitorObject.deviceObject = "2999";
@@ -85,7 +78,7 @@ namespace CrmIntegration.Tests
 				Assert.Equal("2", second.Receive<MonitorStartResponse>().monitorCrossRefID);
 				Assert.Equal(1, m_mapper.MonitorCount);
 			}
-			Assert.True(Eventually(() => m_mapper.MonitorCount == 0));
+			Assert.True(TestHost.Eventually(() => m_mapper.MonitorCount == 0));
 		}
 
 		[Fact]

@@ -66,14 +66,15 @@ namespace CrmIntegration.Tests
 		/// <summary>Waits up to five seconds for the action to be asked.</summary>
 		public bool WaitFor(string action)
 		{
-			for (int i = 0; i < 50; i++)
-			{
-				lock (Actions)
-					if (Actions.Contains(action))
-						return true;
+			return Eventually(() => { lock (Actions) return Actions.Contains(action); });
+		}
+
+		/// <summary>Waits up to five seconds for the condition to hold.</summary>
+		public static bool Eventually(Func<bool> condition)
+		{
+			for (int i = 0; i < 50 && !condition(); i++)
 				Thread.Sleep(100);
-			}
-			return false;
+			return condition();
 		}
 
 		public void InitiateDial(string number) { Act("dial " + number); }
