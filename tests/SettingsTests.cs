@@ -9,7 +9,7 @@ namespace CrmIntegration.Tests
 {
 	public class SettingsTests
 	{
-		private const string KEY_NAME = @"Software\VB and VBA Program Settings\DtermAssistant\CRMPlugin";
+		private static readonly string KEY_NAME = (string)typeof(CRMMapper).GetField("KEY_NAME", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
 		private static void ForgetPort()
 		{
