@@ -137,8 +137,10 @@ namespace CrmIntegration
 					LogUtil.Log("CrmMapper Set DNIS Delay = {0}",m_dnisDelay);
 				}
 			}
-			catch
-			{}
+			catch(Exception x)
+			{
+				LogUtil.Log("CrmMapper.CrmMapper Error: {0}", x.Message);
+			}
 		}
 		~CRMMapper()
 		{
@@ -299,7 +301,7 @@ namespace CrmIntegration
 							rem += s;
 							// Check for a start tag
 							int i = rem.IndexOf(start);
-							if(i>=0)
+							while(i>=0)
 							{
 								// strip off stuff before the start tag
 								if(i>0)
@@ -316,17 +318,19 @@ namespace CrmIntegration
 									// strip off this message
 									if(rem.Length>length)	//	more to parse
 									{	
-										rem = rem.Substring(i+end.Length+1);
+										rem = rem.Substring(length);
 									}
 									else
 									{
 										rem = string.Empty;
 									}
+									i = rem.IndexOf(start);
 								}
 							}
 						}
 						else
 						{
+							m_client.Close();
 							m_client = null;
 						}
 					}
@@ -338,6 +342,7 @@ namespace CrmIntegration
 				}
 				catch
 				{
+					try{m_client.Close();}catch{}
 					m_client = null;
 					m_sock.Stop();			
 				}
@@ -812,8 +817,8 @@ namespace CrmIntegration
 							all = true;
 						if(all)
 						{	//	delete the entire folder
-							//	validate the folder exists
-							if(Directory.Exists(path))
+							//	validate the folder exists and holds the host's recordings
+							if(Directory.Exists(path) && IsRecordingFolder(path))
 							{
 								try
 								{
@@ -864,7 +869,7 @@ namespace CrmIntegration
 						else if(!string.IsNullOrEmpty(msg.messageToBeDeleted))
 						{	//	expect a file name
 							path = Path.Combine(path,msg.messageToBeDeleted);
-							if(System.IO.File.Exists(path))
+							if(System.IO.File.Exists(path) && IsRecordingFolder(Path.GetDirectoryName(path)))
 							{
 								try
 								{
@@ -1421,8 +1426,11 @@ namespace CrmIntegration
 			try
 			{
 				LogUtil.Log("CrmMapper.OnMonitorStop {0}",msg.monitorCrossRefID);
-				if(m_monitors[msg.monitorCrossRefID] != null)
-					m_monitors.Remove(msg.monitorCrossRefID);
+				lock(evtLock)
+				{
+					if(m_monitors[msg.monitorCrossRefID] != null)
+						m_monitors.Remove(msg.monitorCrossRefID);
+				}
 			}
 			catch(Exception x)
 			{
@@ -1438,12 +1446,14 @@ namespace CrmIntegration
 				bool valid = false;
 				if(string.IsNullOrEmpty(msg.monitorObject.deviceObject))
 				{
-					m_monitors[clientID] = m_owner.CurrentDevice.Number;
+					lock(evtLock)
+						m_monitors[clientID] = m_owner.CurrentDevice.Number;
 					valid = true;
 				}
 				else if(msg.monitorObject.deviceObject.Equals(m_owner.CurrentDevice.Number))
 				{
-					m_monitors[clientID] = m_owner.CurrentDevice.Number;
+					lock(evtLock)
+						m_monitors[clientID] = m_owner.CurrentDevice.Number;
 					valid = true;
 				}
 				else
@@ -1596,10 +1606,13 @@ namespace CrmIntegration
 			LogUtil.Log("CrmMapper.OnClientRemoved {0}",clientID);
 			try
 			{
-				if(m_monitors[clientID] != null)
+				lock(evtLock)
 				{
-					LogUtil.Log("CrmMapper.OnClientRemoved deleting monitor for {0}",clientID);
-					m_monitors.Remove(clientID);
+					if(m_monitors[clientID] != null)
+					{
+						LogUtil.Log("CrmMapper.OnClientRemoved deleting monitor for {0}",clientID);
+						m_monitors.Remove(clientID);
+					}
 				}
 			}
 			catch(Exception x)
@@ -2481,6 +2494,8 @@ namespace CrmIntegration
 						}
 					}
 				}
+				if(toRem != null)
+					m_dialList.Remove(toRem);
 			}
 		}
 
@@ -2504,6 +2519,10 @@ namespace CrmIntegration
 				if(receiver != null)
 				{
 					try{receiver.Abort();receiver=null;}catch{}
+				}
+				if(evtDispatch != null)
+				{
+					try{evtDispatch.Abort();evtDispatch=null;}catch{}
 				}
 				if(m_sock != null)
 				{
@@ -2772,15 +2791,18 @@ namespace CrmIntegration
 					if(!string.IsNullOrEmpty(call.CalledID))
 						break;
 				}
-				if(m_pendingID.Contains(call))
+				lock(evtLock)
 				{
-					m_pendingID.Remove(call);
-					LogUtil.Log("CrmMapper.WaitForCalledIdProc:  Raise CstaCallState for {0}",call);
-					CstaCallState(call, string.Empty);
-				}
-				else
-				{
-					LogUtil.Log("CrmMapper.WaitForCalledIdProc:  Pending ID call was cleared {0}",call);
+					if(m_pendingID.Contains(call))
+					{
+						m_pendingID.Remove(call);
+						LogUtil.Log("CrmMapper.WaitForCalledIdProc:  Raise CstaCallState for {0}",call);
+						CstaCallState(call, string.Empty);
+					}
+					else
+					{
+						LogUtil.Log("CrmMapper.WaitForCalledIdProc:  Pending ID call was cleared {0}",call);
+					}
 				}
 			}
 			catch(Exception x)
@@ -2802,15 +2824,18 @@ namespace CrmIntegration
 					if(!string.IsNullOrEmpty(call.CallerID))
 						break;
 				}
-				if(m_pendingID.Contains(call))
+				lock(evtLock)
 				{
-					m_pendingID.Remove(call);
-					LogUtil.Log("CrmMapper.WaitForCallerIdProc:  Raise CstaCallState for {0}",call);
-					CstaCallState(call, string.Empty);
-				}
-				else
-				{
-					LogUtil.Log("CrmMapper.WaitForCallerIdProc:  Pending ID call was cleared {0}",call);
+					if(m_pendingID.Contains(call))
+					{
+						m_pendingID.Remove(call);
+						LogUtil.Log("CrmMapper.WaitForCallerIdProc:  Raise CstaCallState for {0}",call);
+						CstaCallState(call, string.Empty);
+					}
+					else
+					{
+						LogUtil.Log("CrmMapper.WaitForCallerIdProc:  Pending ID call was cleared {0}",call);
+					}
 				}
 			}
 			catch(Exception x)
@@ -2835,6 +2860,24 @@ namespace CrmIntegration
 					LogUtil.Log("CrmMapper.SendCallStates Error: {0}",x.Message);
 				}
 			}	
+		}
+
+		/// <summary>
+		/// Whether the folder is one that the host's call log keeps recordings in
+		/// </summary>
+		private bool IsRecordingFolder(string folder)
+		{
+			char[] seps = new char[]{Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar};
+			string full = Path.GetFullPath(folder).TrimEnd(seps);
+			if(m_owner.CallLog != null)
+			{
+				foreach(LogEntry le in m_owner.CallLog.LogEntries)
+				{
+					if(!string.IsNullOrEmpty(le.AudioFile) && (string.Compare(Path.GetDirectoryName(Path.GetFullPath(le.AudioFile)).TrimEnd(seps), full, true) == 0))
+						return true;
+				}
+			}
+			return false;
 		}
 
 		private void SendPrivateEvent(string fullname)

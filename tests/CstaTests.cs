@@ -267,6 +267,12 @@ namespace CrmIntegration.Tests
 			Assert.False(File.Exists(Path.Combine(folder, "a.wav")));
 			m_csta.Send(delete);
 			Assert.Equal(OPERATION.MessageNonexistent, Error());
+			// Only the folders that the call log keeps recordings in are deleted from.
+			string outside = TestHost.TempFolder();
+			File.WriteAllText(Path.Combine(outside, "x.wav"), "RIFF");
+			delete.messageToBeDeleted = Path.Combine("..", Path.GetFileName(outside), "x.wav");
+			m_csta.Send(delete);
+			Assert.Equal(OPERATION.MessageNonexistent, Error());
 
 			delete.privateData.Folder.deleteTarget = "ALL";
 			m_csta.Send(delete);
@@ -275,6 +281,10 @@ namespace CrmIntegration.Tests
 			m_csta.Receive<DeleteMessageResponse>();
 			Assert.Empty(Directory.GetFiles(folder));
 			Assert.Equal(string.Empty, logged.AudioFile);
+			delete.privateData.Folder.folderPath = outside;
+			m_csta.Send(delete);
+			Assert.Equal(OPERATION.FolderNonexistent, Error());
+			Assert.True(File.Exists(Path.Combine(outside, "x.wav")));
 			delete.privateData.Folder.folderPath = Path.Combine(folder, "missing");
 			m_csta.Send(delete);
 			Assert.Equal(OPERATION.FolderNonexistent, Error());
