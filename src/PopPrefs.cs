@@ -445,11 +445,11 @@ namespace CrmIntegration
 		{
 			get
 			{
-				return this.Visible;
+				return !this.Visible;
 			}
 			set
 			{
-				this.Visible = value;
+				this.Visible = !value;
 			}
 		}
 
@@ -551,6 +551,7 @@ namespace CrmIntegration
 				savePopRinging = false;
 				savePopAnswer  = false;
 			}
+			saveAllCalls = rbAll.Checked;
 			// m_owner must be set before this call. UseParens is written onto the settings before
 			// they are handed to the factory.
 			m_owner.ScreenPopSettings.UseParens = saveUseParens;
@@ -577,6 +578,10 @@ namespace CrmIntegration
 					cbProvider.SelectedIndex = 0;
 				else
 				{
+					// A saved value that matches no connector, such as "None", maps back to
+					// item 0 too.
+					if(cbProvider.Items.Count > 0)
+						cbProvider.SelectedIndex = 0;
 				    var l = CrmFactory.GetConnectors();
 					for(var i = 0; i < l.Count; i++)
 					{
@@ -681,6 +686,7 @@ namespace CrmIntegration
 									portChanged = true;
 								}
 							}
+							fg.Dispose();
 						}
 						else if(crm.Name.Equals("TimeMatters"))
 						{
@@ -708,7 +714,10 @@ namespace CrmIntegration
 					}
 				}
 			}
-			catch{}
+			catch(Exception x)
+			{
+				LogUtil.Log("PopPrefs.btnCRM_Click Error: {0}", x.Message);
+			}
 		}
 
 		/// <summary>
@@ -722,16 +731,16 @@ namespace CrmIntegration
 				// stays the same.
 				if (e.Text.Length > 0)
 				{
-					// Text that is not numeric, or too large for an int, throws here and cancels
-					// the input.
-					int j = Int32.Parse(e.Text);
+					// Text that is not numeric, or outside the port range 0 to 65535, throws here
+					// and cancels the input.
+					ushort j = UInt16.Parse(e.Text);
 					e.Cancel = false;
 				}
 			}
 			catch
 			{
 				e.Cancel = true;
-				e.Message = "TCP port number must be numeric.";
+				e.Message = "TCP port number must be numeric, from 0 to 65535.";
 			}
 		}
 

@@ -52,6 +52,7 @@ namespace CrmIntegration.Tests
 
 			provider.SelectedIndex = 5;
 			Find<RadioButton>("rbRing").Checked = true;
+			Find<RadioButton>("rbAll").Checked = true;
 			Assert.True(m_pane.UpdatePreferences());
 			Assert.Equal("TimeMatters", m_pane.ContactManager);
 			Assert.True(m_pane.PopRinging);
@@ -60,9 +61,22 @@ namespace CrmIntegration.Tests
 
 			provider.SelectedIndex = 0;
 			Find<RadioButton>("rbClick").Checked = true;
+			Find<RadioButton>("rbExternal").Checked = true;
 			m_pane.CancelChanges();
 			Assert.Equal("TimeMatters", m_pane.ContactManager);
 			Assert.True(m_pane.PopRinging);
+			Assert.True(m_pane.PopAllCalls);
+
+			// A stored "None" comes back on cancel too.
+			m_host.ScreenPopSettings.ContactMgr = "None";
+			m_pane.Initialize();
+			provider.SelectedIndex = 3;
+			m_pane.CancelChanges();
+			Assert.Equal(0, provider.SelectedIndex);
+
+			m_pane.Hidden = true;
+			Assert.False(m_pane.Visible);
+			Assert.True(m_pane.Hidden);
 		}
 
 		[Fact]
