@@ -487,7 +487,7 @@ namespace CrmIntegration
                 }
                 else
                 {
-                    bool ai = true;
+                    bool webPop = true;
                     chkEnhanced.Enabled = true;
                     if (allCRM)
                     {
@@ -496,8 +496,8 @@ namespace CrmIntegration
                         string configFile = Path.Combine(Application.StartupPath, CONFIG_FILE);
                         if (File.Exists(configFile))
                         {
-                            var INI = new Localization.IniFile(configFile);
-                            ai = INI.ReadBoolean("Features", "WebPop", true); 
+                            var ini = new IniFile(configFile);
+                            webPop = ini.ReadBoolean("Features", "WebPop", true); 
                         }
                     }
                     List<CrmProviderInfo> l = CrmFactory.GetConnectors();
@@ -509,7 +509,7 @@ namespace CrmIntegration
                     {
                         if (allCRM || i < 2)
                         {
-                            if (!l[i].Name.Equals("WebPop") || ai)
+                            if (!l[i].Name.Equals("WebPop") || webPop)
                                 cbProvider.Items.Add(l[i].Description);
                         }
                     }
