@@ -619,8 +619,7 @@ namespace CrmIntegration
 			}
 			catch(Exception ex)
 			{
-				var s = ex.Message;
-				LogUtil.Log("PopPrefs.CancelChanges Error: {0}", s);
+				LogUtil.Log("PopPrefs.CancelChanges Error: {0}", ex.Message);
 			}
 		}
 
@@ -647,9 +646,7 @@ namespace CrmIntegration
 							else
 							{
 								om = new OutlookMapper();
-								if(om.Initialize())
-								{}
-								else
+								if(!om.Initialize())
 									om = null;
 							}
 							if(om == null)
@@ -733,7 +730,7 @@ namespace CrmIntegration
 				{
 					// Text that is not numeric, or outside the port range 0 to 65535, throws here
 					// and cancels the input.
-					ushort j = UInt16.Parse(e.Text);
+					UInt16.Parse(e.Text);
 					e.Cancel = false;
 				}
 			}
