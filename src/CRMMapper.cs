@@ -215,7 +215,7 @@ namespace CrmIntegration
 							rk = Registry.CurrentUser.OpenSubKey(KEY_NAME, false);
 							if(rk != null)
 							{
-								object obj = rk.GetValue(PORT_NAME,(object)name);
+								object obj = rk.GetValue(PORT_NAME,name);
 								rk.Close();
 								if(obj != null)
 									name = obj.ToString();
@@ -1969,8 +1969,7 @@ namespace CrmIntegration
 				else
 				{
 					string filename = state.ToString();
-					string track = filename;
-					m_owner.PlaybackShow(filename,track);
+					m_owner.PlaybackShow(filename,filename);
 				}
 			}
 			catch(Exception x)
@@ -2354,7 +2353,6 @@ namespace CrmIntegration
 					for(int mon=0; mon< m_monitors.Count; mon++)
 					{
 						string xr = m_monitors.GetKey(mon);
-						string clientID = m_monitors[mon];
 						if(null != evtBase)
 						{							
 							if(callClear != null)
@@ -2901,7 +2899,7 @@ namespace CrmIntegration
 			evtSignal.Set();
 		}
 		#endregion
-		#region ForwarRequest
+		#region ForwardRequest
 		internal class ForwardRequest
 		{
 			internal string ClientID;
@@ -2913,6 +2911,6 @@ namespace CrmIntegration
 				UserInformation = info;
 			}
 		}
-		#endregion ForwarRequest
+		#endregion ForwardRequest
 	}
 }
